@@ -211,7 +211,7 @@ public class ActivePenDiagnostic : BaseDiagnosticPlugin
                 List<string> resultList = new List<string>();
                 List<string> resultList1 = new List<string>();
                 var isUploaded = false;
-                int supportedSubtestCount = Enum.GetValues(typeof(StylusTests)).Length;
+                int supportedSubtestCount = System.Enum.GetValues(typeof(StylusTests)).Length;
                 bool isDeviceNotTestable = false;
                 if (_uiEngineInterfaceProxy != null)
                 {
