@@ -156,11 +156,12 @@ public class ActivePenDiagnosticTests : IDisposable
     }
 
     [Theory]
-    [InlineData(DiagConsumerEnum.DEFAULT, "Failed")]
-    [InlineData(DiagConsumerEnum.HI_ONLY, "Passed")]
-    public async Task Run_EraserDeviceNotTestable_LeftOutForOrdinaryConsumer_PassedForHiOnly(DiagConsumerEnum consumer, string expected)
+    [InlineData(EraserKey, DiagConsumerEnum.DEFAULT, "Failed")]
+    [InlineData(EraserKey, DiagConsumerEnum.HI_ONLY, "Passed")]
+    [InlineData("idiag.digitizer.test.BarrelSwitch", DiagConsumerEnum.DEFAULT, "NotApplicable")]
+    public async Task Run_DeviceNotTestable_LeftOutForOrdinaryConsumer_PassedForHiOnly(string subTestKey, DiagConsumerEnum consumer, string expected)
     {
-        var arguments = Arguments("DeviceNotTestable", EraserKey);
+        var arguments = Arguments("DeviceNotTestable", subTestKey);
         arguments.DiagConsumer = consumer;
 
         var (results, _) = await RunAsync([PenId], arguments);

@@ -320,7 +320,7 @@ public class ActivePenDiagnostic : BaseDiagnosticPlugin
                             progressData.Duration = Timestamp.FromDateTimeOffset(DateTimeOffset.UtcNow) - progressData.StartTime;
                         }
                         progressData.Progress = 100;
-                        int? progressForCurrentTest = incrementer * (100 / supportedSubtestCount);
+                        int? progressForCurrentTest = supportedSubtestCount > 0 ? incrementer * (100 / supportedSubtestCount) : 100;
                         progressData.OverallProgress = lastOverallProgressReported + (progressForCurrentTest / totalDeviceCount);
 
                         if (incrementer == supportedSubtestCount && (deviceIndex < totalDeviceCount ||
