@@ -208,8 +208,8 @@ public class ActivePenDiagnostic : BaseDiagnosticPlugin
 
                 _log.Debug($"{nameof(ActivePenDiagnostic)}: Starting execution of {nameof(RunTestAsync)}: {progressData.Progress}% done");
 
-                List<string> resultList = new List<string>();
-                List<string> resultList1 = new List<string>();
+                List<string> errorCodes = new List<string>();
+                List<string> subTestResults = new List<string>();
                 var isUploaded = false;
                 int supportedSubtestCount = System.Enum.GetValues(typeof(StylusTests)).Length;
                 bool isDeviceNotTestable = false;
@@ -226,23 +226,23 @@ public class ActivePenDiagnostic : BaseDiagnosticPlugin
 
                         supportedSubtestCount = diagnostics.Count;
                         _log.Info($"Applied filter on the SubTests. Supported SubTests count = {supportedSubtestCount}");
-                        var diagnostics1 = GetDigitizerDiagnostics();
+                        var allDiagnostics = GetDigitizerDiagnostics();
                         string resString = "NotSupported";
                         foreach (var subTestInfo in arguments.SubTests)
                         {
                             // Check if any element in diagnostics does not have a matching DiagnosticKey in subTestKeys
                             if (!diagnostics.Where(s => s.DiagTestKey == subTestInfo.Key).Any())
                             {
-                                var nonSupportedDiag = diagnostics1.Where(s => s.DiagTestKey == subTestInfo.Key);
+                                var nonSupportedDiag = allDiagnostics.Where(s => s.DiagTestKey == subTestInfo.Key);
                                 if (!nonSupportedDiag.Any())
                                 {
-                                    resultList1.Add(GetMappedResultKey(ResultType.NOT_APPLICABLE));
+                                    subTestResults.Add(GetMappedResultKey(ResultType.NOT_APPLICABLE));
                                     SendNotSupportedProgressUpdate(progress, "NotApplicable", subTestInfo.Key, resString, "NotApplicable");
                                     continue;
                                 }
                                 else
                                 {
-                                    resultList1.Add(GetMappedResultKey(ResultType.NOT_APPLICABLE));
+                                    subTestResults.Add(GetMappedResultKey(ResultType.NOT_APPLICABLE));
                                     SendNotSupportedProgressUpdate(progress, nonSupportedDiag.ElementAt(0).DiagTestName,nonSupportedDiag.ElementAt(0).DiagTestKey,resString,nonSupportedDiag.ElementAt(0).DiagId);
                                 }
 
@@ -337,9 +337,9 @@ public class ActivePenDiagnostic : BaseDiagnosticPlugin
 
                         }
 
-                        resultList1.Add(execStatus);
+                        subTestResults.Add(execStatus);
                         #region errorcode
-                        resultList.AddRange(await _uiEngineInterfaceProxy.GetTestErrorCodes() ?? new List<string>());
+                        errorCodes.AddRange(await _uiEngineInterfaceProxy.GetTestErrorCodes() ?? new List<string>());
                         #endregion errorcode
 
                         progress?.Report(progressData.Clone());
@@ -355,9 +355,9 @@ public class ActivePenDiagnostic : BaseDiagnosticPlugin
 
                 }
 
-                if (isUploaded && resultList1.Count != 0)
+                if (isUploaded && subTestResults.Count != 0)
                 {
-                    (result.OverallResult.ResultString, result.OverallResult.Result) = EvaluateOverallResult(resultList1);
+                    (result.OverallResult.ResultString, result.OverallResult.Result) = EvaluateOverallResult(subTestResults);
                 }
                 else
                 {
