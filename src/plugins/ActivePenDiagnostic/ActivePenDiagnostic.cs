@@ -151,10 +151,10 @@ public class ActivePenDiagnostic : BaseDiagnosticPlugin
         {
             return new List<DIAGNOSTIC_INFO>
             {
-                new DIAGNOSTIC_INFO("Pressure Test","D1902", 1,"Stylus_Pressure_D1902",true, "idiag.digitizer.test.Pressure"),
-                new DIAGNOSTIC_INFO("Corner Test","D1901", 2,"Stylus_Corner_D1901",true, "idiag.digitizer.test.Corner"),
-                new DIAGNOSTIC_INFO("Eraser Test","D1904", 3,"Stylus_Eraser_D1904",true, "idiag.digitizer.test.Eraser"),
-                new DIAGNOSTIC_INFO("BarrelSwitch Test","D1903", 4,"Stylus_BarrelSwitch_D1903",true, "idiag.digitizer.test.BarrelSwitch")
+                new DIAGNOSTIC_INFO("Pressure Test","D1902", (int)StylusTests.Pressure,"Stylus_Pressure_D1902",true, "idiag.digitizer.test.Pressure"),
+                new DIAGNOSTIC_INFO("Corner Test","D1901", (int)StylusTests.Corner,"Stylus_Corner_D1901",true, "idiag.digitizer.test.Corner"),
+                new DIAGNOSTIC_INFO("Eraser Test","D1904", (int)StylusTests.Eraser,"Stylus_Eraser_D1904",true, "idiag.digitizer.test.Eraser"),
+                new DIAGNOSTIC_INFO("BarrelSwitch Test","D1903", (int)StylusTests.BarrelSwitch,"Stylus_BarrelSwitch_D1903",true, "idiag.digitizer.test.BarrelSwitch")
             };
 
         }
