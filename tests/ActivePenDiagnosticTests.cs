@@ -92,6 +92,8 @@ public class ActivePenDiagnosticTests : IDisposable
     public async Task RemoteSession_IsRefused_AndRunGivesNoResult()
     {
         using var remote = Process.Start(new ProcessStartInfo("sleep", "30") { Environment = { ["SSH_CONNECTION"] = "remote" } })!;
+        // Process.Start can return while the child is still in exec, before its environment can be read.
+        SpinWait.SpinUntil(() => File.ReadAllText($"/proc/{remote.Id}/environ").Length > 0, TimeSpan.FromSeconds(5));
         try
         {
             Assert.False(new ActivePenDiagnostic(new Agent()).IsCommodityDiagnosticsSupported(remote.Id));
